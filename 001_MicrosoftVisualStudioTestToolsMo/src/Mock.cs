@@ -679,7 +679,7 @@ namespace Microsoft.VisualStudio.TestTools.MockObjects
             }
 
             // define the new assembly
-            assemblyBuilder = AppDomain.CurrentDomain.DefineDynamicAssembly(assemblyName, AssemblyBuilderAccess.Run);
+            assemblyBuilder = AssemblyBuilder.DefineDynamicAssembly(assemblyName, AssemblyBuilderAccess.Run);
             ModuleBuilder moduleBuilder = assemblyBuilder.DefineDynamicModule(assemblyName.Name + "Module");
 
             // define the new type
