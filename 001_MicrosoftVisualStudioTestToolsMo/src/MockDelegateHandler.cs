@@ -100,10 +100,7 @@ namespace Microsoft.VisualStudio.TestTools.MockObjects {
         /// <param name="arguments">Arguments list</param>
         /// <returns>The return value of the invoked method, null if none.</returns>
         public virtual object InvokeMethod(object obj, MethodInfo method, object[] arguments) {
-            // Only the argument array is passed, not obj or method, so D's parameters must line up
-            // with the mocked method's arguments. Output values written inside the delegate do not
-            // reach the args array.
-            return _implementation.DynamicInvoke(arguments);
+            return _implementation.DynamicInvoke(obj, method, arguments);
         }
     }
 

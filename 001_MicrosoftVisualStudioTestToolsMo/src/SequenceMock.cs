@@ -359,8 +359,7 @@ namespace Microsoft.VisualStudio.TestTools.MockObjects
 
         /// <include file='MethodId.xml' path='doc/members/member[@name="C:System.Reflection.MethodBase"]/*' />
         public void AddExpectationAs<D>(MethodId methodId, object[] arguments, D implementation) where D : class { // can't constrain to be MockDelegate instance
-            // Wraps any delegate type; its parameter list must fit the argument array passed at
-            // call time, because the call goes through DynamicInvoke.
+            // Wraps any delegate type that takes the instance, the method and the argument array.
             AddExpectation(methodId, arguments, new MockDelegateHandler<D>(implementation));
         }
 
