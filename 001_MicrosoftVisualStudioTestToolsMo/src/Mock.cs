@@ -915,6 +915,7 @@ namespace Microsoft.VisualStudio.TestTools.MockObjects
                 // token. An empty or missing token matches only an unsigned caller.
                 if (!_gotInternalsAreVisible)
                 {
+                    _gotInternalsAreVisible = true;
                     _internalsAreVisible = false;
 
                     if (typeof(T).IsClass && (_callingAssembly != null))

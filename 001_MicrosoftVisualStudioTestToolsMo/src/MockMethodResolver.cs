@@ -584,7 +584,7 @@ namespace Microsoft.VisualStudio.TestTools.MockObjects
 				}
 			}
 
-			return ArraysAreEqual(genericParameters, genericArguments);
+			return ArraysAreEqual(genericParameters, mixedArguments);
 		}
 
 		/// <summary>
