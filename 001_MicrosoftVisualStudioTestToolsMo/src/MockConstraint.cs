@@ -227,12 +227,8 @@ namespace Microsoft.VisualStudio.TestTools.MockObjects
 		{
 			if (values == null)
 			{
-				// When no values are given, a value type gets an empty set, which never matches. A
-				// reference type gets a set holding only null, so only a null argument matches.
-				if (typeof(T).IsValueType)
-					values = new T[] { };
-				else
-					values = new[] { default(T) };
+				// When no values are given, the set holds only the default value of T.
+				values = new[] { default(T) };
 			}
 
 			return new InConstraint(typeof(T), values);
@@ -254,10 +250,7 @@ namespace Microsoft.VisualStudio.TestTools.MockObjects
 			{
 				// Null is resolved here the same way as in IsIn, so that IsIn does not see null
 				// and the 'not' wraps the same set.
-				if (typeof(T).IsValueType)
-					values = new T[] { };
-				else
-					values = new[] { default(T) };
+				values = new[] { default(T) };
 			}
 
 			// The inner set carries typeof(T), so the 'not' type check passes.
@@ -1731,10 +1724,9 @@ namespace Microsoft.VisualStudio.TestTools.MockObjects
 					throw new ArgumentNullException("boundType");
 
 				// For a value type, a fresh instance from the parameterless constructor is the
-				// default. Boxed Equals then compares it with the argument, so a null argument
-				// never matches.
+				// default; for a Nullable<T> that instance boxes to null, which only null equals.
 				if (boundType.IsValueType)
-					return Activator.CreateInstance(boundType).Equals(value);
+					return Object.Equals(Activator.CreateInstance(boundType), value);
 				else
 					return value == null;
 			}
@@ -2260,13 +2252,14 @@ namespace Microsoft.VisualStudio.TestTools.MockObjects
 
 			public bool Matches(Type boundType, object value)
 			{
-				// When the inner constraint is not generic, the bound match returns false and
-				// never negates the plain match.
+				// When the inner constraint is not generic, its plain match is negated.
 				bool result = false;
 
 				IMockGenericConstraint genericConstraint = _constraint as IMockGenericConstraint;
 				if (genericConstraint != null)
 					result = !genericConstraint.Matches(boundType, value);
+				else
+					result = !_constraint.Matches(value);
 
 				return result;
 			}
@@ -2330,8 +2323,8 @@ namespace Microsoft.VisualStudio.TestTools.MockObjects
 					// The sum turns back into a rating as 100 divided by the sum. Children rated
 					// 50 and 25 give 2 + 4 = 6, then 100 / 6 = 16, so an 'or' always rates looser
 					// than its strictest child. Two children rated 100 give 1 + 1 = 2 and a rating
-					// of 50.
-					return (byte) ((1D / totalQuality) * 100D);
+					// of 50. A sum of 0 rates 0, as loose as anything.
+					return (byte) (totalQuality == 0 ? 0 : (1D / totalQuality) * 100D);
 				}
 			}
 
@@ -2464,10 +2457,10 @@ namespace Microsoft.VisualStudio.TestTools.MockObjects
 					// Unlike 'or', the sum is averaged over the child count (2 plus the extra
 					// ones), with integer division. Children rated 50 and 25 give (2 + 4) / 2 = 3,
 					// then 100 / 3 = 33. Two children rated 100 give 2 / 2 = 1 and a rating of
-					// 100.
+					// 100. An average of 0 rates 0, as loose as anything.
 					totalQuality /= (2 + _constraints.Length);
 
-					return (byte) ((1D / totalQuality) * 100D);
+					return (byte) (totalQuality == 0 ? 0 : (1D / totalQuality) * 100D);
 				}
 			}
 
