@@ -70,6 +70,11 @@ namespace MockObjects.Tests
             ICalculator calculator = mock.Instance;
             Assert.Equal(3, calculator.Length("abc"));
             Assert.Equal(1, calculator.Length("ab"));
+
+            // An 'and' of anything and an exact value rates as strict as the exact value.
+            mock.Implement("Add", new object[] { MockConstraint.And<int>(MockConstraint.IsAnything<int>(), MockConstraint.IsEqual(1)), MockConstraint.IsAnything<int>() }, (object)1);
+            mock.Implement("Add", new object[] { MockConstraint.IsAnything<int>(), MockConstraint.IsAnything<int>() }, (object)0);
+            Assert.Equal(1, calculator.Add(1, 2));
         }
 
         [Fact]
@@ -110,6 +115,8 @@ namespace MockObjects.Tests
             Assert.Equal("Type 'System.Int32' specified for constraint must be equal to the argument type. (Parameter 'constraint')", e.Message);
             e = Assert.Throws<ArgumentException>(() => MockConstraint.Or<int>(MockConstraint.IsEqual(1), MockConstraint.IsEqual(2), MockConstraint.IsEqual("3")));
             Assert.Equal("Type 'System.Int32' specified for constraint must be equal to the argument type. (Parameter 'constraints')", e.Message);
+            Assert.Throws<ArgumentException>(() => MockConstraint.Or<int>(MockConstraint.IsEqual("1"), MockConstraint.IsEqual(2)));
+            Assert.Throws<ArgumentException>(() => MockConstraint.And<int>(MockConstraint.IsEqual(1), MockConstraint.IsEqual("2")));
             e = Assert.Throws<ArgumentException>(() => MockConstraint.IsDefault(3));
             Assert.Equal("Invalid mock argument constraint specification. (Parameter 'genericArguments')", e.Message);
             e = Assert.Throws<ArgumentException>(() => MockConstraint.IsInstanceOfTypeAnd<int>(MockConstraint.IsEqual("x", false)));

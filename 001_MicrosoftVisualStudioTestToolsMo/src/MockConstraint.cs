@@ -1039,6 +1039,15 @@ namespace Microsoft.VisualStudio.TestTools.MockObjects
 			if (constraint2 == null)
 				throw new ArgumentNullException("constraint2");
 
+			if (!MockConstraintBase.IsEqualTypes(typeof(T), constraint1.Type, false)
+				|| !MockConstraintBase.IsEqualTypes(typeof(T), constraint2.Type, false))
+			{
+				string message = string.Format(
+					null, Resources.MockConstraint_TNotEqualToType, typeof(T).FullName);
+
+				throw new ArgumentException(message, "constraints");
+			}
+
 			// An explicit null for the params array becomes a single null entry, so the loop below
 			// throws ArgumentNullException. An empty array is accepted and adds no extra
 			// constraints.
@@ -1252,6 +1261,15 @@ namespace Microsoft.VisualStudio.TestTools.MockObjects
 
 			if (constraint2 == null)
 				throw new ArgumentNullException("constraint2");
+
+			if (!MockConstraintBase.IsEqualTypes(typeof(T), constraint1.Type, false)
+				|| !MockConstraintBase.IsEqualTypes(typeof(T), constraint2.Type, false))
+			{
+				string message = string.Format(
+					null, Resources.MockConstraint_TNotEqualToType, typeof(T).FullName);
+
+				throw new ArgumentException(message, "constraints");
+			}
 
 			// An explicit null for the params array is reported as a null entry, while an empty
 			// array is accepted.
@@ -2457,8 +2475,10 @@ namespace Microsoft.VisualStudio.TestTools.MockObjects
 					// Unlike 'or', the sum is averaged over the child count (2 plus the extra
 					// ones), with integer division. Children rated 50 and 25 give (2 + 4) / 2 = 3,
 					// then 100 / 3 = 33. Two children rated 100 give 2 / 2 = 1 and a rating of
-					// 100. An average of 0 rates 0, as loose as anything.
-					totalQuality /= (2 + _constraints.Length);
+					// 100. An average cut to 0 counts as 1, so a child rated 100 beside one rated
+					// 0 gives 100; a sum of 0 rates 0, as loose as anything.
+					if (totalQuality > 0)
+						totalQuality = Math.Max(1, totalQuality / (2 + _constraints.Length));
 
 					return (byte) (totalQuality == 0 ? 0 : (1D / totalQuality) * 100D);
 				}
