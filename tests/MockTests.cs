@@ -151,6 +151,10 @@ namespace MockObjects.Tests
             Assert.Equal(50, calculator.Echo(5));
             Assert.Equal(6, calculator.Echo(6));
             Assert.Equal("s", calculator.Echo("s"));
+
+            // A nullable parameter takes a null argument.
+            mock.Implement(new MethodId("Echo", typeof(int?)), new object[] { null }, (object)7);
+            Assert.Equal(7, calculator.Echo<int?>(null));
         }
 
         [Fact]

@@ -443,10 +443,11 @@ namespace Microsoft.VisualStudio.TestTools.MockObjects
 				return value == null;
 			}
 
-			// A value type rejects null; a reference type accepts null as a match.
+			// A value type rejects null, unless it is a Nullable<T>; a reference type accepts null
+			// as a match.
 			if (type.IsValueType)
 			{
-				if (value == null || !type.IsInstanceOfType(value))
+				if (value == null ? Nullable.GetUnderlyingType(type) == null : !type.IsInstanceOfType(value))
 				{
 					return false;
 				}
