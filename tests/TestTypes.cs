@@ -2,10 +2,6 @@ using System;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using Microsoft.VisualStudio.TestTools.MockObjects;
-using Xunit;
-
-// Mock<T> keeps one unlocked cache of generated types per T, so the tests run one at a time.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 // The generated assemblies are named X, and X may see this assembly's internals (J9).
 [assembly: MockAssemblyName("X")]

@@ -1,5 +1,6 @@
 #define CODE_ANALYSIS
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
@@ -1108,7 +1109,7 @@ namespace Microsoft.VisualStudio.TestTools.MockObjects
                 // currently unsupported:
                 // PinvokeImpl, SpecialName, RTSpecialName
                 mb = tb.DefineMethod(
-                    tb.FullName + "." + mi.Name,
+                    t.FullName + "." + mi.Name,
                     mi.Attributes 
                         & ~(MethodAttributes.Public | MethodAttributes.Abstract | MethodAttributes.HasSecurity)
                         | (MethodAttributes.Private | MethodAttributes.Final),
@@ -1524,7 +1525,7 @@ namespace Microsoft.VisualStudio.TestTools.MockObjects
         #region Data Members
 
         private T _instance = default(T);
-        private static readonly IDictionary<Type, Type[]> _cachedTypes = new Dictionary<Type, Type[]>();
+        private static readonly IDictionary<Type, Type[]> _cachedTypes = new ConcurrentDictionary<Type, Type[]>();
         private IDictionary<MockMethodEntry, IMockHandler> _methodEntries;
         private Type[] _additionalInterfaces;
         private Type _instanceType;

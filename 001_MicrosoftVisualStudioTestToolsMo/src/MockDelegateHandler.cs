@@ -93,7 +93,7 @@ namespace Microsoft.VisualStudio.TestTools.MockObjects {
         }
 
         /// <summary>
-        /// Invokes a mocked method by dynamically invoking <see cref="Implementation"/> with the method's arguments.
+        /// Invokes a mocked method by dynamically invoking <see cref="Implementation"/> with the instance, the method and its arguments.
         /// </summary>
         /// <param name="obj">Instance for the method being invoked.</param>
         /// <param name="method">Method being invoked.</param>
