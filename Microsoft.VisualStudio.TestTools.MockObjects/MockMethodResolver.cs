@@ -777,7 +777,7 @@ namespace Microsoft.VisualStudio.TestTools.MockObjects
 				return false;
 			}
 
-			int position = 0;
+			int totalQuality = 0;
 			for (int currentArrayIndex = 0; currentArrayIndex < entryArray.Length; currentArrayIndex++)
 			{
 				byte parameterQuality = 0;
@@ -791,14 +791,14 @@ namespace Microsoft.VisualStudio.TestTools.MockObjects
 					return false;
 				}
 
-				position += parameterQuality;
+				totalQuality += parameterQuality;
 			}
 
 			if (entryArray.Length > 0)
 			{
 				// Element qualities are averaged, so elements scoring 100 and 50 give 75. An empty
 				// array keeps 100.
-				quality = (byte)(position / entryArray.Length);
+				quality = (byte)(totalQuality / entryArray.Length);
 			}
 
 			return true;

@@ -570,7 +570,7 @@ namespace Microsoft.VisualStudio.TestTools.MockObjects
                 return defaultHandler.InvokeMethod(Instance, method, arguments);
             }
 
-			int unmatchedArgument = 0;
+			int genericQuality = 0;
 			MethodInfo parametricCallingMethod = null;
             // parametricCallingMethod is produced here and used below when matching each argument
             // against the expected constraint.
@@ -578,7 +578,7 @@ namespace Microsoft.VisualStudio.TestTools.MockObjects
 				expectedEntry.Method,
 				expectedEntry.Method.GetGenericArguments(),
 				method.GetGenericArguments(),
-				out unmatchedArgument,
+				out genericQuality,
 				out parametricCallingMethod))
             {
                 _sequenceIndex--;
@@ -601,10 +601,10 @@ namespace Microsoft.VisualStudio.TestTools.MockObjects
             }
 
 			for(int i = 0;i < expectedEntry.Arguments.Count;i++) {
-				byte unexpectedArgument = 0;
+				byte argumentQuality = 0;
                 // Each expected value may be a literal or a MockArgument constraint;
                 // ArgumentMatches decides which applies.
-                if (!MockMethodResolver.ArgumentMatches(parametricCallingMethod, i, expectedEntry.Arguments[i], arguments[i], out unexpectedArgument))
+                if (!MockMethodResolver.ArgumentMatches(parametricCallingMethod, i, expectedEntry.Arguments[i], arguments[i], out argumentQuality))
                 {
 					_sequenceIndex--;
                     if (defaultHandler == null) {
