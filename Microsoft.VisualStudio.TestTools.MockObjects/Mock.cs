@@ -1174,8 +1174,7 @@ namespace Microsoft.VisualStudio.TestTools.MockObjects
                 }
             }
 
-            // cast mb to a methodinfo so that overload resolution works
-            tb.DefineMethodOverride((MethodInfo)mb, mi);
+            tb.DefineMethodOverride(mb, mi);
 
             // generate method code
             ILGenerator ilg = mb.GetILGenerator();

@@ -178,8 +178,6 @@ namespace Microsoft.VisualStudio.TestTools.MockObjects
 		  MethodInfo method,
 		  object[] arguments)
 		{
-			ICollection<MockMethodEntry> methodEntries = null;
-
 			IList<MockMethodEntry> matchingMethodEntries = new List<MockMethodEntry>();
 			foreach (MockMethodEntry entry in entries.Keys)
 			{
@@ -193,30 +191,29 @@ namespace Microsoft.VisualStudio.TestTools.MockObjects
 					matchingMethodEntries.Add(entry);
 				}
 			}
-			methodEntries = matchingMethodEntries;
 
 			IList<MockMethodEntry> matchingEntries = new List<MockMethodEntry>();
 
 			{
 				// queries don't have output arguments
 				IList<int> qualities = new List<int>();
-				foreach (MockMethodEntry entry in methodEntries)
+				foreach (MockMethodEntry entry in matchingMethodEntries)
 				{
 					MethodInfo matchingDefinedMethod = null;
 					// Both quality values are overwritten by the matching calls; the starting
 					// values only matter on a failed match.
 					int methodQuality = 100;
-					int args = 0;
+					int argumentsQuality = 0;
 
 					if (entry.Method.ReflectedType == method.ReflectedType &&
 						NamesAreEqual(entry.Method.Name, method.Name) &&
 						GenericArgumentsMatch(entry.Method, entry.Method.GetGenericArguments(), method.GetGenericArguments(), out methodQuality, out matchingDefinedMethod) &&
-						ArgumentsMatch(matchingDefinedMethod, entry.Arguments as object[], arguments, out args))
+						ArgumentsMatch(matchingDefinedMethod, entry.Arguments as object[], arguments, out argumentsQuality))
 					{
 						matchingEntries.Add(entry);
 						// The score averages generic quality and summed argument quality, for
 						// example (50 + 200) / 2 = 125.
-						qualities.Add((methodQuality + args) / 2);
+						qualities.Add((methodQuality + argumentsQuality) / 2);
 					}
 				}
 
