@@ -3,7 +3,7 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using Microsoft.VisualStudio.TestTools.MockObjects;
 
-// The generated assemblies are named X, and X may see this assembly's internals (J9).
+// The generated assemblies are named X, and X may see this assembly's internals.
 [assembly: MockAssemblyName("X")]
 [assembly: InternalsVisibleTo("X")]
 
